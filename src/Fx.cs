@@ -31,16 +31,23 @@ internal static class Motion
 // One spring (state), one ease-out (entrance).
 internal sealed class SpringEase : EasingFunctionBase
 {
-    private const double K = 170, C = 14, T = 0.8;     // stiffness, damping, time scale
+    public const double Stiffness = 170;
+    private const double C = 14, T = 0.8;     // damping, time scale
+    private readonly double K;                // stiffness
     /// <summary>
-    /// This is an underdamped spring, so it overshoots: W ≈ 13.04, Z ≈ 0.537, Wd ≈ 11.0. Z must
-    /// stay below 1, or Math.Sqrt(1 - Z*Z) returns NaN.
+    /// This is an underdamped spring, so it overshoots: at K = 170, W ≈ 13.04, Z ≈ 0.537, Wd ≈ 11.0.
+    /// Stiffer springs lower Z. Z must stay below 1 (K above 49), or Math.Sqrt(1 - Z*Z) returns NaN.
     /// </summary>
-    private static readonly double W = Math.Sqrt(K), Z = C / (2 * W), Wd = W * Math.Sqrt(1 - Z * Z);
+    private readonly double W, Z, Wd;
     /// <summary>
     /// EaseIn makes WPF pass EaseInCore's value through unchanged. EaseOut would mirror the spring.
     /// </summary>
-    public SpringEase() => EasingMode = EasingMode.EaseIn;
+    public SpringEase(double stiffness = Stiffness)
+    {
+        K = stiffness;
+        W = Math.Sqrt(K); Z = C / (2 * W); Wd = W * Math.Sqrt(1 - Z * Z);
+        EasingMode = EasingMode.EaseIn;
+    }
     protected override double EaseInCore(double t)
     {
         // At x = 0.8 the envelope exp(-7 * 0.8) is still about 0.004, so the end is pinned to
@@ -49,7 +56,7 @@ internal sealed class SpringEase : EasingFunctionBase
         var x = t * T;
         return 1 - Math.Exp(-Z * W * x) * (Math.Cos(Wd * x) + (Z * W / Wd) * Math.Sin(Wd * x));
     }
-    protected override Freezable CreateInstanceCore() => new SpringEase();
+    protected override Freezable CreateInstanceCore() => new SpringEase(K);
     private static SpringEase Make() { var e = new SpringEase(); e.Freeze(); return e; }
     /// <summary>
     /// A frozen instance can be shared by every animation that uses the default spring.
@@ -214,7 +221,7 @@ internal static class Fx
 
     /// Return the (scale, translate) the element already carries, and install one for
     /// it if it has none yet. Reusing ours means repeated entrances never stack.
-    public static (ScaleTransform S, TranslateTransform T) Rig(UIElement e)
+    public static (ScaleTransform S, TranslateTransform Move) Rig(UIElement e)
     {
         // A transform is reused only in this exact shape: an unfrozen group holding a scale and
         // then a translate. Ensure builds the same shape.
@@ -285,7 +292,7 @@ internal static class Fx
     /// One element: grow in from `from` with the spring's overshoot. Only the
     /// element's own render transform carries the animation, so the layout around
     /// it stays untouched.
-    public static void Pop(UIElement e, double from = 0.6, int ms = 700, int delayMs = 0)
+    public static void Pop(UIElement e, double from = 0.6, int ms = 700, int delayMs = 0, double stiff = SpringEase.Stiffness)
     {
         var scaleRig = Rig(e).S;
         // Animations beat local values, so a running pop is released first; a
@@ -300,7 +307,7 @@ internal static class Fx
         foreach (var p in new DependencyProperty[] { ScaleTransform.ScaleXProperty, ScaleTransform.ScaleYProperty })
             scaleRig.BeginAnimation(p, new DoubleAnimation(from, 1, TimeSpan.FromMilliseconds(ms))
             {
-                EasingFunction = SpringEase.I,
+                EasingFunction = stiff == SpringEase.Stiffness ? SpringEase.I : new SpringEase(stiff),
                 BeginTime = TimeSpan.FromMilliseconds(delayMs),
                 FillBehavior = FillBehavior.Stop,
             });

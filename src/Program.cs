@@ -54,7 +54,7 @@ internal static class Program
     public static string SelfPath
     {
         // Callers get an empty string, never null, when the module path cannot be read.
-        get { try { return Process.GetCurrentProcess().MainModule?.FileName ?? ""; } catch { return ""; } }
+        get { try { return System.Reflection.Assembly.GetEntryAssembly()?.Location ?? ""; } catch { return ""; } }
     }
 
     /// <remarks>Runs the silent install or uninstall and ends the process
@@ -99,17 +99,25 @@ internal static class Program
     {
         try
         {
-            var app = new App();
-            app.DispatcherUnhandledException += static (_, e) =>
-                SetupLog.Error("unhandled exception in the window", e.Exception);
-            app.InitializeComponent();
-            return app.Run();
+            // WPF is loaded when StartWindow is compiled, inside this try, so a missing WPF is
+            // caught here as well.
+            return StartWindow();
         }
         catch (Exception ex)
         {
             SetupLog.Error("the installer window could not start", ex);
             return 16;
         }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int StartWindow()
+    {
+        var app = new App();
+        app.DispatcherUnhandledException += static (_, e) =>
+            SetupLog.Error("unhandled exception in the window", e.Exception);
+        app.InitializeComponent();
+        return app.Run();
     }
 
     private static void OnUnhandled(object sender, UnhandledExceptionEventArgs e)

@@ -28,7 +28,7 @@ namespace ElraDor
         /// Authenticode signature. The x64 desktop runtime covers a 64-bit WPF app only.</summary>
         public const string DownloadUrl = "https://aka.ms/dotnet/10.0/windowsdesktop-runtime-win-x64.exe";
         /// <summary>
-        /// Env returns null for every name, so this is always DownloadUrl.
+        /// ELRADOR_RUNTIME_URL when it is set (a test server), else DownloadUrl.
         /// </summary>
         private static string Url =>
             TestHooks.Env("ELRADOR_RUNTIME_URL") ?? DownloadUrl;

@@ -91,14 +91,14 @@ internal sealed class Segmented : Border
         };
     }
 
-    public void Select(int i, bool raise = true)
+    public void Select(int i, bool raise = true, bool animate = true)
     {
         // Reselecting the current index raises no event. Pass raise = false to change the
         // selection without notifying.
         if (i == Index || i < 0 || i >= _items.Count) return;
         Index = i;
         Paint();
-        Place(true);
+        Place(animate);
         if (raise) Changed?.Invoke(i);
     }
 

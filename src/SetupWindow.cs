@@ -534,7 +534,7 @@ namespace ElraDor
 
                     Dispatcher.Invoke(() => StatusText.Text = T("کپی فایل\u200cها…", "Copying files…"));
                     Installer.Install(_target, Installer.EmbeddedPayload(),
-                        new InstallOptions(desktop, autostart), App.SelfPath, progress.Report);
+                        new InstallOptions(desktop, autostart), Program.SelfPath, progress.Report);
                     Dispatcher.Invoke(() => StatusText.Text = T("تنظیم اجرا همراه ویندوز…", "Setting up start with Windows…"));
                     // This is called whether start-up is switched on or off.
                     Installer.SetAutostart(_target, autostart);

@@ -1,8 +1,7 @@
 namespace ElraDor
 {
     /// <summary>
-    /// Test overrides. Intentionally has no effect in a real install: every override
-    /// reads as null here.
+    /// Test overrides, read from the process environment. A real install sets none of them.
     /// </summary>
     internal static class TestHooks
     {
@@ -11,12 +10,12 @@ namespace ElraDor
             Env("ELRADOR_ROOT");
 
         /// <summary>
-        /// Active follows Root. Since Env returns null for every name, Active is false.
+        /// Active follows Root: true only while ELRADOR_ROOT is set.
         /// </summary>
         public static bool Active => Root is not null;
 
-        /// <summary>A test override by name. Always null → real source.</summary>
+        /// <summary>A test override by name; null when the variable is not set → real source.</summary>
         public static string? Env(string name) =>
-            null;
+            System.Environment.GetEnvironmentVariable(name);
     }
 }
