@@ -93,8 +93,9 @@ public static class Installer
         if (!TestHooks.Active)
             using (var machine = OpenMachine()) machine.DeleteSubKeyTree(UninstallKey, false);
         if (deleteFiles && Directory.Exists(target.Dir)) DeleteTree(target.Dir);
+        if (!removeData) return;
         var data = dataDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fenmetro");
-        if (removeData && Directory.Exists(data)) Directory.Delete(data, true);
+        if (Directory.Exists(data)) Directory.Delete(data, true);
     }
 
     /// <summary>Starts the app in its folder; after an update it gets the one argument /updated.</summary>
@@ -132,7 +133,7 @@ public static class Installer
 
     /// <summary>A shell link (MS-SHLLINK) to a local file: the 76-byte header, a LinkInfo with the
     /// local base path, and the working directory. Written as bytes, so no COM is needed.</summary>
-    internal static void WriteLink(string link, string target, string workingDir)
+    private static void WriteLink(string link, string target, string workingDir)
     {
         const int infoHeaderSize = 0x1C, volumeIdSize = 0x11;
         var basePath = Encoding.Default.GetBytes(target + "\0");
