@@ -102,8 +102,8 @@ internal static class Fx
     {
         public bool Over, Down, Hooked;
         public Action<bool>? OnHover;
-        public readonly ScaleTransform S = new(1, 1);
-        public readonly TranslateTransform T = new();
+        public ScaleTransform S = new(1, 1);
+        public TranslateTransform T = new();
     }
     /// <summary>
     /// A weak table, so the state never keeps an element alive.
@@ -156,11 +156,9 @@ internal static class Fx
         // If the RenderTransform is replaced from outside, it is wrapped again and the replacement
         // is dropped.
         if (e.RenderTransform is TransformGroup g && g.Children.Contains(st.S)) return;
-        var group = new TransformGroup();
-        group.Children.Add(st.S);
-        group.Children.Add(st.T);
-        e.RenderTransformOrigin = new Point(.5, .5);
-        e.RenderTransform = group;
+        // A group that Rig installed is adopted, so an entrance still running keeps moving the
+        // element; anything else is wrapped in a new group of the same shape.
+        (st.S, st.T) = Rig(e);
     }
 
     private static void Apply(FrameworkElement e, State st)
@@ -304,11 +302,18 @@ internal static class Fx
         scaleRig.ScaleX = scaleRig.ScaleY = 1;
         // Reduced motion: land the element at its full size, nothing grows in.
         if (!Motion.Enabled) { return; }
+        // The animation starts at once and holds `from` through the delay; a delayed BeginTime
+        // would show the resting full size until the growth began.
         foreach (var p in new DependencyProperty[] { ScaleTransform.ScaleXProperty, ScaleTransform.ScaleYProperty })
-            scaleRig.BeginAnimation(p, new DoubleAnimation(from, 1, TimeSpan.FromMilliseconds(ms))
+            scaleRig.BeginAnimation(p, new DoubleAnimationUsingKeyFrames
             {
-                EasingFunction = stiff == SpringEase.Stiffness ? SpringEase.I : new SpringEase(stiff),
-                BeginTime = TimeSpan.FromMilliseconds(delayMs),
+                KeyFrames =
+                {
+                    new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.Zero)),
+                    new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(delayMs))),
+                    new EasingDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(delayMs + ms)),
+                        stiff == SpringEase.Stiffness ? SpringEase.I : new SpringEase(stiff)),
+                },
                 FillBehavior = FillBehavior.Stop,
             });
     }

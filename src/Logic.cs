@@ -67,7 +67,7 @@ public static class Payload
         // Only failure types a malformed blob can raise are wrapped. InvalidDataException from the
         // checks passes through as is.
         try { return UnpackUnchecked(payload); }
-        catch (Exception ex) when (ex is EndOfStreamException or ArgumentException
+        catch (Exception ex) when (ex is IOException or FormatException or ArgumentException
             or OverflowException or OutOfMemoryException)
         { throw new InvalidDataException("the installer is damaged", ex); }
     }

@@ -305,7 +305,7 @@ namespace ElraDor
                         dwUnionChoice = 1, // WTD_CHOICE_FILE
                         pFile = ptr,
                         dwStateAction = 0,
-                        dwProvFlags = 0x80,
+                        dwProvFlags = 0x10, // WTD_REVOCATION_CHECK_NONE
                     };
                     // Zero means the signature and chain verified. Every nonzero HRESULT counts as
                     // failure.

@@ -33,11 +33,13 @@ internal sealed class Switch : CheckBox
     /// </summary>
     private double Target() => IsChecked == true ? 20 : 0;
 
-    /// <summary>Glides the knob to its side when toggled.</summary>
-    protected override void OnToggle()
+    /// <summary>Glides the knob to its side whenever IsChecked changes: a click, code or a
+    /// binding. Before the template is applied OnApplyTemplate places it.</summary>
+    protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
     {
-        base.OnToggle();
-        Fx.Anim(_move, TranslateTransform.XProperty, Target(), null, 520);
+        base.OnPropertyChanged(e);
+        if (e.Property == IsCheckedProperty && _knob is not null)
+            Fx.Anim(_move, TranslateTransform.XProperty, Target(), null, 520);
     }
 
     /// <summary>While pressed the knob stretches wide; on release it
