@@ -47,8 +47,7 @@ internal sealed class Switch : CheckBox
     protected override void OnIsPressedChanged(DependencyPropertyChangedEventArgs e)
     {
         base.OnIsPressedChanged(e);
-        // Without the knob part there is nothing to stretch. Sliding still animates the detached
-        // transform.
+        // Without the knob part there is nothing to stretch, and nothing slides either.
         if (_knob is not null)
             Fx.Anim(_squash, ScaleTransform.ScaleXProperty, IsPressed ? 1.35 : 1.0);
     }
