@@ -102,8 +102,8 @@ internal static class Fx
     {
         public bool Over, Down, Hooked;
         public Action<bool>? OnHover;
-        public ScaleTransform S = new(1, 1);
-        public TranslateTransform T = new();
+        public ScaleTransform Scale = new(1, 1);
+        public TranslateTransform Move = new();
     }
     /// <summary>
     /// A weak table, so the state never keeps an element alive.
@@ -155,10 +155,10 @@ internal static class Fx
     {
         // If the RenderTransform is replaced from outside, it is wrapped again and the replacement
         // is dropped.
-        if (e.RenderTransform is TransformGroup g && g.Children.Contains(st.S)) return;
+        if (e.RenderTransform is TransformGroup g && g.Children.Contains(st.Scale)) return;
         // A group that Rig installed is adopted, so an entrance still running keeps moving the
         // element; anything else is wrapped in a new group of the same shape.
-        (st.S, st.T) = Rig(e);
+        (st.Scale, st.Move) = Rig(e);
     }
 
     private static void Apply(FrameworkElement e, State st)
@@ -176,9 +176,9 @@ internal static class Fx
         // transform untouched.
         if (!Motion.Enabled && s == 1 && !raised && e.RenderTransform is not TransformGroup) return;
         Ensure(e, st);
-        Anim(st.S, ScaleTransform.ScaleXProperty, s);
-        Anim(st.S, ScaleTransform.ScaleYProperty, s);
-        Anim(st.T, TranslateTransform.YProperty, y);
+        Anim(st.Scale, ScaleTransform.ScaleXProperty, s);
+        Anim(st.Scale, ScaleTransform.ScaleYProperty, s);
+        Anim(st.Move, TranslateTransform.YProperty, y);
     }
 
     public static void Anim(Animatable target, DependencyProperty p, double to,
@@ -219,7 +219,7 @@ internal static class Fx
 
     /// Return the (scale, translate) the element already carries, and install one for
     /// it if it has none yet. Reusing ours means repeated entrances never stack.
-    public static (ScaleTransform S, TranslateTransform Move) Rig(UIElement e)
+    public static (ScaleTransform Scale, TranslateTransform Move) Rig(UIElement e)
     {
         // A transform is reused only in this exact shape: an unfrozen group holding a scale and
         // then a translate. Ensure builds the same shape.
@@ -249,7 +249,7 @@ internal static class Fx
         var begin = TimeSpan.FromMilliseconds(delayMs);
 
         void To(Animatable target, DependencyProperty p, double from, double to, int dms,
-                EasingFunctionBase ease, bool last)
+                EasingFunctionBase ease)
         {
             var a = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(dms))
             {
@@ -267,10 +267,10 @@ internal static class Fx
             target.BeginAnimation(p, a);
         }
 
-        var spring = new ExponentialEase { EasingMode = EasingMode.EaseOut, Exponent = 6 };
-        To(t, TranslateTransform.YProperty, dy, 0, ms, spring, false);
-        To(s, ScaleTransform.ScaleXProperty, fromScale, 1, ms, spring, false);
-        To(s, ScaleTransform.ScaleYProperty, fromScale, 1, ms, spring, false);
+        var ease = new ExponentialEase { EasingMode = EasingMode.EaseOut, Exponent = 6 };
+        To(t, TranslateTransform.YProperty, dy, 0, ms, ease);
+        To(s, ScaleTransform.ScaleXProperty, fromScale, 1, ms, ease);
+        To(s, ScaleTransform.ScaleYProperty, fromScale, 1, ms, ease);
 
         // The fade is capped at 420 ms. With ms = 800, the element is fully opaque while it is
         // still rising.
@@ -292,7 +292,7 @@ internal static class Fx
     /// it stays untouched.
     public static void Pop(UIElement e, double from = 0.6, int ms = 700, int delayMs = 0, double stiff = SpringEase.Stiffness)
     {
-        var scaleRig = Rig(e).S;
+        var scaleRig = Rig(e).Scale;
         // Animations beat local values, so a running pop is released first; a
         // retriggered pop would otherwise keep the old animation's value.
         scaleRig.BeginAnimation(ScaleTransform.ScaleXProperty, null);
