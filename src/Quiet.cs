@@ -27,7 +27,7 @@ public sealed class SetupArgs
     private static readonly HashSet<string> QuietNames =
         new(StringComparer.Ordinal) { "quiet", "silent", "s", "q", "qn", "qb", "verysilent", "passive", "unattended" };
 
-    public static SetupArgs Parse(System.Collections.Generic.IEnumerable<string> raw)
+    public static SetupArgs Parse(IEnumerable<string> raw)
     {
         var tokens = new List<string>();
         foreach (var block in raw)

@@ -267,9 +267,8 @@ namespace ElraDor
                 // This reads the signer certificate from the embedded signature. An unsigned file
                 // throws and yields false.
                 var cert = X509Certificate2.CreateFromSignedFile(file);
-                var cert2 = new X509Certificate2(cert);
                 // This is a substring match on the subject's organization field.
-                return cert2.Subject.Contains("O=Microsoft Corporation");
+                return cert.Subject.Contains("O=Microsoft Corporation");
             }
             catch { return false; }
         }

@@ -92,11 +92,10 @@ namespace ElraDor
         /// </summary>
         private static string[] Candidates()
         {
-            string? primary = null;
-            string? second = null, user = null;
-            try { second = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fenmetro", "setup-log.txt"); } catch { }
-            try { user = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "elrador-log.txt"); } catch { }
-            return primary is not null ? new[] { primary, user } : new[] { second, user };
+            string? programData = null, temp = null;
+            try { programData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fenmetro", "setup-log.txt"); } catch { }
+            try { temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "elrador-log.txt"); } catch { }
+            return new[] { programData, temp };
         }
 
         private static bool TryAppend(string path, string line)

@@ -342,8 +342,7 @@ namespace ElraDor
         {
             if (!Fx.Enabled) return;
             Fx.Pop(ResultBadge, 0.25, stiff: 850);
-            var ease = Fx.Out;
-            Draw(Shape.StrokeDashOffsetProperty, 9, 0, 520, ease);
+            Draw(Shape.StrokeDashOffsetProperty, 9, 0, 520, Fx.Out);
             Draw(UIElement.OpacityProperty, 0, 1, 90, null);
             Pulse(Pulse1, 0);
             Pulse(Pulse2, 260);
@@ -366,9 +365,8 @@ namespace ElraDor
             var (scale, _) = Fx.Rig(ring);
             var span = TimeSpan.FromMilliseconds(1200);
             var delay = TimeSpan.FromMilliseconds(delayMs);
-            var ease = Fx.Out;
             foreach (var property in new[] { ScaleTransform.ScaleXProperty, ScaleTransform.ScaleYProperty })
-                scale.BeginAnimation(property, new DoubleAnimation(0.90, 1.90, span) { BeginTime = delay, EasingFunction = ease, FillBehavior = FillBehavior.Stop });
+                scale.BeginAnimation(property, new DoubleAnimation(0.90, 1.90, span) { BeginTime = delay, EasingFunction = Fx.Out, FillBehavior = FillBehavior.Stop });
             var fade = new DoubleAnimationUsingKeyFrames { BeginTime = delay, Duration = span, FillBehavior = FillBehavior.Stop };
             fade.KeyFrames.Add(new LinearDoubleKeyFrame(0.85, KeyTime.FromPercent(0)));
             fade.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromPercent(1), new ExponentialEase { EasingMode = EasingMode.EaseOut, Exponent = 3 }));
