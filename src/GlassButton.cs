@@ -19,7 +19,7 @@ internal sealed class GlassButton : Button
         set => SetValue(IsPrimaryProperty, value);
     }
 
-    private TranslateTransform? _sheen;
+    private TranslateTransform? _sheenMove;
     private Shadow? _glow;
 
     public GlassButton()
@@ -30,7 +30,7 @@ internal sealed class GlassButton : Button
     public override void OnApplyTemplate()
     {
         base.OnApplyTemplate();
-        _sheen = Template.FindName("sheenT", this) as TranslateTransform;
+        _sheenMove = Template.FindName("sheenT", this) as TranslateTransform;
         _glow = GetTemplateChild("PART_Glow") as Shadow;
         // The glow colour is chosen only when the template is applied. IsPrimary has no change
         // callback, so changing it later does not recolour the glow.
@@ -48,10 +48,10 @@ internal sealed class GlassButton : Button
     /// <summary>One sweep of the sheen band over the button.</summary>
     public void Sweep()
     {
-        if (_sheen is null || !Fx.Enabled) return;
+        if (_sheenMove is null || !Fx.Enabled) return;
         // FillBehavior.Stop returns X to its base value after the 800 ms run, so each hover starts
         // a fresh sweep from -1.4.
-        _sheen.BeginAnimation(TranslateTransform.XProperty,
+        _sheenMove.BeginAnimation(TranslateTransform.XProperty,
             new DoubleAnimation(-1.4, 1.4, TimeSpan.FromMilliseconds(800))
             { EasingFunction = Fx.Out, FillBehavior = FillBehavior.Stop });
     }

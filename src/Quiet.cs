@@ -150,8 +150,8 @@ public static class Quiet
         else
         {
             SetupLog.Info(".NET 10 Desktop Runtime is missing; installing it");
-            var e = env.InstallRuntime();
-            if (e is not null) throw new SetupException(10, e);
+            var error = env.InstallRuntime();
+            if (error is not null) throw new SetupException(10, error);
         }
 
         Installer.Install(target, payload, new InstallOptions(desktop, args.Autostart), env.SelfPath);
